@@ -30,10 +30,10 @@ namespace AnalyzerGateway.SkylaVB1
         private bool _isFirstRun;
         private IAnalysisResultRepository _analysisResultRepository;
 
-        public SettingsForm(SkylaVb1Configuration config, bool isFirstRun = false, IAnalysisResultRepository analysisResultRepository = null)
+        public SettingsForm(SkylaVb1Configuration config, bool isInitialMode = false, IAnalysisResultRepository analysisResultRepository = null)
         {
             _config = config ?? new SkylaVb1Configuration();
-            _isFirstRun = isFirstRun;
+            _isFirstRun = isInitialMode;
             _analysisResultRepository = analysisResultRepository;
             InitializeUI();
             LoadSettings();

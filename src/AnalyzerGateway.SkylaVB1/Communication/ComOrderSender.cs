@@ -73,7 +73,7 @@ namespace AnalyzerGateway.SkylaVB1.Communication
             lock (_lock)
             {
                 if (_pendingAckTcs != null) return false;
-                _pendingAckTcs = new TaskCompletionSource<bool>();
+                _pendingAckTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 tcs = _pendingAckTcs;
             }
 
@@ -119,7 +119,7 @@ namespace AnalyzerGateway.SkylaVB1.Communication
             lock (_lock)
             {
                 if (_pendingAckTcs != null) return false;
-                _pendingAckTcs = new TaskCompletionSource<bool>();
+                _pendingAckTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 tcs = _pendingAckTcs;
             }
 
