@@ -35,19 +35,14 @@ namespace AnalyzerGateway.SkylaVB1.Tests
                     ",\"AnalyzerPort\":" + analyzerPort + ",\"ServerBaseUrl\":\"http://127.0.0.1:" + TestSupport.FreePort() +
                     "\",\"DatabasePath\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(Path.Combine(TestSupport.TempDir(), "skylavb1.db")) +
                     ",\"PollingIntervalSeconds\":300,\"LogRetentionDays\":90,\"NotificationsEnabled\":false,\"NotificationsPollingIntervalSeconds\":60}");
-                MainForm form = null;
-                var ready = new ManualResetEventSlim();
-                var ui = new Thread(() =>
+                var form = UiThread.Run(() =>
                 {
-                    form = new MainForm();
-                    form.Load += (s, e) => ready.Set();
-                    Application.Run(form);
+                    var mainForm = new MainForm();
+                    mainForm.Show();
+                    return mainForm;
                 });
-                ui.SetApartmentState(ApartmentState.STA);
-                ui.Start();
                 try
                 {
-                    Assert.True(ready.Wait(20000));
                     using (var analyzer = new TcpClient("127.0.0.1", analyzerPort))
                     {
                         var stream = analyzer.GetStream();
@@ -83,8 +78,11 @@ namespace AnalyzerGateway.SkylaVB1.Tests
                 }
                 finally
                 {
-                    form?.Invoke(new Action(Application.Exit));
-                    ui.Join(10000);
+                    form.Invoke(new Action(() =>
+                    {
+                        typeof(MainForm).GetField("_isClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+                        form.Close();
+                    }));
                     File.Delete(configPath);
                 }
             }

@@ -4,7 +4,9 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -75,5 +77,67 @@ namespace AnalyzerGateway.SkylaVB1.Tests
         }
 
         public void Dispose() => _listener.Stop();
+    }
+
+    /// <summary>HTTP server on 127.0.0.1: <c>handle</c> maps the request's path and query to a status code and a JSON body.</summary>
+    internal sealed class HttpStub : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        public string BaseUrl { get; }
+        public BlockingCollection<string> Requests { get; } = new BlockingCollection<string>();
+
+        public HttpStub(Func<string, (int Status, string Body)> handle)
+        {
+            BaseUrl = $"http://127.0.0.1:{TestSupport.FreePort()}";
+            _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Start();
+            Task.Run(() =>
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = _listener.GetContext(); }
+                    catch { return; }
+                    Requests.Add(context.Request.Url.PathAndQuery);
+                    var (status, body) = handle(context.Request.Url.PathAndQuery);
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    context.Response.StatusCode = status;
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            if (_listener.IsListening) _listener.Stop();
+        }
+    }
+
+    /// <summary>
+    /// The one Windows Forms thread of the test run, as the program has one: under Mono, async continuations
+    /// of every form go to the first thread that used Windows Forms.
+    /// </summary>
+    internal static class UiThread
+    {
+        private static readonly Lazy<Control> Invoker = new Lazy<Control>(() =>
+        {
+            Control control = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                control = new Control();
+                control.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return control;
+        });
+
+        public static T Run<T>(Func<T> func) => (T)Invoker.Value.Invoke(func);
     }
 }

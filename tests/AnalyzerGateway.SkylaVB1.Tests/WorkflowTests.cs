@@ -20,31 +20,16 @@ namespace AnalyzerGateway.SkylaVB1.Tests
     {
         private const string OrdersJson = "{\"result\": [{\"uritId\": 1001, \"uuid\": \"uuid-1\", \"nameOfAnimal\": \"Rex\", \"birthDate\": \"20200101\", \"gender\": \"M\", \"researchRequest\": [\"ALB\", \"BUN\", \"CREA\", \"Na\"]}]}";
 
-        private readonly HttpListener _http = new HttpListener();
+        private readonly HttpStub _http;
         private readonly TcpAnalyzerServer _server = new TcpAnalyzerServer();
         private readonly SkylaVb1Configuration _config;
         private readonly OrderRepository _repository;
         private readonly ComOrderSender _sender;
-        private string _pendingJson = OrdersJson;
 
         public WorkflowTests()
         {
-            int httpPort = TestSupport.FreePort();
-            _http.Prefixes.Add($"http://127.0.0.1:{httpPort}/");
-            _http.Start();
-            Task.Run(() =>
-            {
-                while (_http.IsListening)
-                {
-                    var context = _http.GetContext();
-                    var body = Encoding.UTF8.GetBytes(_pendingJson);
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            });
-
-            _config = new SkylaVb1Configuration { ServerBaseUrl = $"http://127.0.0.1:{httpPort}", EquipmentId = "SKYLA01", SendingApplication = "Local adapter SkylaVB1", AnalyzerPort = TestSupport.FreePort() };
+            _http = new HttpStub(path => (200, OrdersJson));
+            _config = new SkylaVb1Configuration { ServerBaseUrl = _http.BaseUrl, EquipmentId = "SKYLA01", SendingApplication = "Local adapter SkylaVB1", AnalyzerPort = TestSupport.FreePort() };
             var database = new SkylaVb1DatabaseManager(Path.Combine(TestSupport.TempDir(), "skylavb1.db"));
             database.InitializeDatabase();
             _repository = new OrderRepository(database);
@@ -151,7 +136,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
         [Fact]
         public async Task RequestOrders_ReturnsServerErrorAndReportsItAsConnectionError()
         {
-            _http.Stop();
+            _http.Dispose();
             using (var service = CreateService())
             {
                 var errors = new List<Exception>();
@@ -168,7 +153,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
         public void Dispose()
         {
             _server.Dispose();
-            if (_http.IsListening) _http.Stop();
+            _http.Dispose();
         }
     }
 }
