@@ -16,16 +16,12 @@ namespace EasyAnalyzerGateway.ClientNotifications.Data
         private const string LastServerIdKey = "last_server_id";
 
         private readonly IClientNotificationsDatabase _database;
-        private readonly string _prefix;
         private readonly string _table;
         private readonly string _settingsTable;
-        private volatile bool _tablesEnsured;
 
         public ClientNotificationRepository(IClientNotificationsDatabase database, string prefix)
         {
             _database = database ?? throw new ArgumentNullException(nameof(database));
-            ClientNotificationSchema.ValidatePrefix(prefix);
-            _prefix = prefix;
             _table = prefix + "_client_notifications";
             _settingsTable = prefix + "_client_notifications_settings";
         }
@@ -39,7 +35,7 @@ namespace EasyAnalyzerGateway.ClientNotifications.Data
                 $"INSERT OR IGNORE INTO {_table} (server_id, title, message, created_at, received_at, read_at) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4, NULL);",
                 notification.Id, notification.Title ?? "", notification.Message ?? "",
-                NormalizeTime(notification.CreatedAt), Now()) > 0;
+                notification.CreatedAt ?? "", Now()) > 0;
         }
 
         /// <summary>Последний полученный идентификатор уведомления (0, если ничего не получено).</summary>
@@ -95,16 +91,11 @@ namespace EasyAnalyzerGateway.ClientNotifications.Data
                 CultureInfo.InvariantCulture);
         }
 
-        /// <summary>Открывает соединение (при первом обращении создаёт таблицы) и выполняет команду с параметрами @p0, @p1, …</summary>
+        /// <summary>Открывает соединение и выполняет команду с параметрами @p0, @p1, …</summary>
         private T Execute<T>(Func<SQLiteCommand, T> run, string sql, params object[] parameters)
         {
             using (var connection = _database.GetConnection())
             {
-                if (!_tablesEnsured)
-                {
-                    ClientNotificationSchema.EnsureTables(connection, _prefix);
-                    _tablesEnsured = true;
-                }
                 using (var command = new SQLiteCommand(sql, connection))
                 {
                     for (var i = 0; i < parameters.Length; i++)
@@ -115,15 +106,5 @@ namespace EasyAnalyzerGateway.ClientNotifications.Data
         }
 
         private static string Now() => DateTime.Now.ToString(TimeFormat, CultureInfo.InvariantCulture);
-
-        /// <summary>Время сервера приводится к локальному "yyyy-MM-dd HH:mm:ss", если распознано; иначе хранится как есть.</summary>
-        private static string NormalizeTime(string value)
-        {
-            if (string.IsNullOrWhiteSpace(value))
-                return "";
-            return DateTimeOffset.TryParse(value.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed)
-                ? parsed.LocalDateTime.ToString(TimeFormat, CultureInfo.InvariantCulture)
-                : value.Trim();
-        }
     }
 }

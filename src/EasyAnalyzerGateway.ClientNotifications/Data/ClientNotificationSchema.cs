@@ -1,6 +1,4 @@
-using System;
 using System.Data.SQLite;
-using System.Text.RegularExpressions;
 
 namespace EasyAnalyzerGateway.ClientNotifications.Data
 {
@@ -9,15 +7,9 @@ namespace EasyAnalyzerGateway.ClientNotifications.Data
     /// </summary>
     public static class ClientNotificationSchema
     {
-        private static readonly Regex PrefixPattern = new Regex("^[A-Za-z0-9_]+$");
-
         /// <summary>Идемпотентно создаёт таблицы уведомлений (если их ещё нет).</summary>
         public static void EnsureTables(SQLiteConnection connection, string prefix)
         {
-            if (connection == null)
-                throw new ArgumentNullException(nameof(connection));
-            ValidatePrefix(prefix);
-
             using (var command = connection.CreateCommand())
             {
                 command.CommandText = $@"
@@ -36,13 +28,6 @@ namespace EasyAnalyzerGateway.ClientNotifications.Data
                     );";
                 command.ExecuteNonQuery();
             }
-        }
-
-        /// <summary>Префикс подставляется в имена таблиц, поэтому допускаются только буквы, цифры и '_'.</summary>
-        internal static void ValidatePrefix(string prefix)
-        {
-            if (prefix == null || !PrefixPattern.IsMatch(prefix))
-                throw new ArgumentException("Недопустимый префикс таблиц уведомлений: " + prefix, nameof(prefix));
         }
     }
 }
