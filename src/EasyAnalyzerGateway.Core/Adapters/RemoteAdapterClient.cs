@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using EasyAnalyzerGateway.Core.Models;
 
@@ -37,7 +36,6 @@ namespace EasyAnalyzerGateway.Core.Adapters
                 payload[payload.Length - 1] = MLLP_CR;
 
                 using (var client = new TcpClient())
-                using (var cts = new CancellationTokenSource(timeoutMs))
                 {
                     var connectTask = client.ConnectAsync(_config.AdapterHost, _config.AdapterPort);
                     if (await Task.WhenAny(connectTask, Task.Delay(timeoutMs)) != connectTask)
@@ -45,20 +43,22 @@ namespace EasyAnalyzerGateway.Core.Adapters
                     await connectTask;
 
                     var stream = client.GetStream();
-                    await stream.WriteAsync(payload, 0, payload.Length, cts.Token);
+                    await stream.WriteAsync(payload, 0, payload.Length);
 
                     var ack = new MemoryStream();
-                    var buffer = new byte[1024];
-                    var readTask = Task.Run(async () =>
+                    async Task ReadAckAsync()
                     {
+                        var buffer = new byte[1024];
                         int read;
-                        while ((read = await stream.ReadAsync(buffer, 0, buffer.Length, cts.Token)) > 0)
+                        while ((read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                         {
                             ack.Write(buffer, 0, read);
                             if (Array.IndexOf(buffer, MLLP_END, 0, read) >= 0)
                                 break;
                         }
-                    });
+                    }
+                    // The network stream ignores cancellation tokens on .NET Framework: the wait below bounds the read
+                    var readTask = ReadAckAsync();
                     if (await Task.WhenAny(readTask, Task.Delay(timeoutMs)) != readTask)
                         throw new TimeoutException($"ACK timeout ({timeoutMs} ms)");
                     await readTask;
