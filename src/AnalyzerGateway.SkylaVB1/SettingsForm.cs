@@ -388,7 +388,6 @@ namespace AnalyzerGateway.SkylaVB1
                 // При ошибке диалог не закрываем
                 MessageBox.Show("Исправьте поля:\n- " + string.Join("\n- ", errors), "Ошибка валидации", 
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                LoadSettings();
             }
             else
             {

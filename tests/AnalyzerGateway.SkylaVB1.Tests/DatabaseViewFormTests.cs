@@ -40,6 +40,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
                 Assert.True(SpinWait.SpinUntil(() => UiThread.Run(() => Field<Label>(form, "lblOrdersStatistics").Text) == "Всего: 25   NEW: 25   SENT: 0   ACKED: 0   ERROR: 0", 10000));
                 Assert.Equal(20, count("lvOrders"));
                 Assert.Equal(1, count("lvResults"));
+                Assert.InRange(UiThread.Run(() => ((SplitContainer)((TabControl)form.Controls[0]).TabPages[0].Controls[0]).SplitterDistance), 240, 260);
 
                 var hl7 = UiThread.Run(() =>
                 {

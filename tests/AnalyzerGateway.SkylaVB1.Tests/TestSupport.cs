@@ -31,6 +31,17 @@ namespace AnalyzerGateway.SkylaVB1.Tests
             return dir;
         }
 
+        /// <summary>Writes the program's settings file next to the test assembly (MainForm reads it from there); returns its path.</summary>
+        public static string WriteConfig(int adapterPort, int analyzerPort)
+        {
+            var configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "skylavb1_config.json");
+            File.WriteAllText(configPath, "{\"EquipmentId\":\"SKYLA01\",\"AdapterHost\":\"127.0.0.1\",\"AdapterPort\":" + adapterPort +
+                ",\"AnalyzerPort\":" + analyzerPort + ",\"ServerBaseUrl\":\"http://127.0.0.1:" + FreePort() +
+                "\",\"DatabasePath\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(Path.Combine(TempDir(), "skylavb1.db")) +
+                ",\"PollingIntervalSeconds\":300,\"LogRetentionDays\":90,\"NotificationsEnabled\":false,\"NotificationsPollingIntervalSeconds\":60}");
+            return configPath;
+        }
+
         public static async Task<T> WithTimeout<T>(Task<T> task, int ms = 10000)
         {
             Assert.True(await Task.WhenAny(task, Task.Delay(ms)) == task, "timed out");

@@ -23,6 +23,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
         private readonly HttpStub _http;
         private readonly TcpAnalyzerServer _server = new TcpAnalyzerServer();
         private readonly SkylaVb1Configuration _config;
+        private readonly SkylaVb1DatabaseManager _database;
         private readonly OrderRepository _repository;
         private readonly ComOrderSender _sender;
 
@@ -30,9 +31,9 @@ namespace AnalyzerGateway.SkylaVB1.Tests
         {
             _http = new HttpStub(path => (200, OrdersJson));
             _config = new SkylaVb1Configuration { ServerBaseUrl = _http.BaseUrl, EquipmentId = "SKYLA01", SendingApplication = "Local adapter SkylaVB1", AnalyzerPort = TestSupport.FreePort() };
-            var database = new SkylaVb1DatabaseManager(Path.Combine(TestSupport.TempDir(), "skylavb1.db"));
-            database.InitializeDatabase();
-            _repository = new OrderRepository(database);
+            _database = new SkylaVb1DatabaseManager(Path.Combine(TestSupport.TempDir(), "skylavb1.db"));
+            _database.InitializeDatabase();
+            _repository = new OrderRepository(_database);
             _server.Start(_config.AnalyzerPort);
             _sender = new ComOrderSender(_server);
             // Как в MainForm: ответы анализатора (ACK/NAK) передаются отправителю заказов
@@ -131,6 +132,42 @@ namespace AnalyzerGateway.SkylaVB1.Tests
                 Assert.Equal("ACKED", (await _repository.GetOrderByUritIdAsync(1001)).Status);
                 Assert.Equal(1, await _repository.GetTotalOrdersCountAsync());
             }
+        }
+
+        private void ExecuteSql(string sql)
+        {
+            using (var connection = _database.GetConnection())
+            using (var command = new System.Data.SQLite.SQLiteCommand(sql, connection))
+                command.ExecuteNonQuery();
+        }
+
+        [Fact]
+        public async Task Cycle_ReportsAFailedOrderSaveAndSavesTheOrderOnTheNextCycle()
+        {
+            ExecuteSql("CREATE TRIGGER fail_insert BEFORE INSERT ON skylavb1_orders BEGIN SELECT RAISE(FAIL, 'disk full'); END");
+            using (var service = CreateService())
+            {
+                var errors = new List<Exception>();
+                service.ErrorOccurredWithContext += (s, e) => errors.Add(e.Exception);
+
+                Assert.False((await service.RequestOrdersAsync()).IsSuccess);
+                Assert.Single(errors);
+
+                ExecuteSql("DROP TRIGGER fail_insert");
+                Assert.True((await service.RequestOrdersAsync()).IsSuccess);
+                Assert.Equal("NEW", (await _repository.GetOrderByUritIdAsync(1001))?.Status);
+            }
+        }
+
+        [Fact]
+        public void OrderQueue_LogsAFailedLoadOfStoredOrders()
+        {
+            var logDir = TestSupport.TempDir();
+            ExecuteSql("DROP TABLE skylavb1_orders");
+
+            new OrderQueueManager(_repository, new EasyAnalyzerGateway.Core.Logging.ErrorLogger("SKYLA01", logDir, 90, "skylavb1"));
+
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(logDir).Any(f => File.ReadAllText(f).Contains("[VB1Err018]")), 5000));
         }
 
         [Fact]

@@ -412,7 +412,11 @@ namespace AnalyzerGateway.SkylaVB1.Clients
                 var buffer = new byte[1024];
                 while (true)
                 {
-                    var bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
+                    // NetworkStream не отменяет начатое чтение по токену: ожидание ограничивает таймаут
+                    var readTask = stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
+                    if (await Task.WhenAny(readTask, Task.Delay(Timeout.Infinite, cts.Token)) != readTask)
+                        throw new OperationCanceledException(cts.Token);
+                    var bytesRead = await readTask;
                     if (bytesRead == 0) break;
 
                     ms.Write(buffer, 0, bytesRead);

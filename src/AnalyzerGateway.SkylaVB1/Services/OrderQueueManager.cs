@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using AnalyzerGateway.SkylaVB1.Data;
 using AnalyzerGateway.SkylaVB1.Models;
+using EasyAnalyzerGateway.Core.Logging;
 
 namespace AnalyzerGateway.SkylaVB1.Services
 {
@@ -14,12 +15,14 @@ namespace AnalyzerGateway.SkylaVB1.Services
     public class OrderQueueManager
     {
         private readonly IOrderRepository _orderRepository;
+        private readonly ErrorLogger _errorLogger;
         private readonly Dictionary<long, OrderItem> _orders;
         private readonly object _lock = new object();
 
-        public OrderQueueManager(IOrderRepository orderRepository = null)
+        public OrderQueueManager(IOrderRepository orderRepository = null, ErrorLogger errorLogger = null)
         {
             _orderRepository = orderRepository;
+            _errorLogger = errorLogger;
             _orders = new Dictionary<long, OrderItem>();
             
             // Загружаем заказы из БД при инициализации
@@ -53,9 +56,10 @@ namespace AnalyzerGateway.SkylaVB1.Services
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ошибку игнорируем, не падаем
+                // Не падаем, но сообщаем об ошибке
+                _errorLogger?.LogError($"Не удалось загрузить заказы из БД: {ex.Message}", ex, "VB1Err018");
             }
         }
 
@@ -77,7 +81,8 @@ namespace AnalyzerGateway.SkylaVB1.Services
                 }
                 catch (Exception)
                 {
-                    // Ошибку игнорируем, продолжаем работу
+                    // Несохранённый заказ не держим в памяти: вызывающий узнаёт об ошибке, следующий опрос добавит его снова
+                    throw;
                 }
             }
 

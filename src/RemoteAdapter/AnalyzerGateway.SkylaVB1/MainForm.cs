@@ -59,6 +59,7 @@ public class MainForm : Form
     private SkylaVb1WorkflowService? _workflowService;
     private StringBuilder _textBuffer = new StringBuilder();
     private readonly List<byte> _rawByteBuffer = new();
+    private bool _isProcessingMessage;
     private bool _wasOnline = false;
     private bool _isClosing = false;
     private ClientNotificationRepository? _clientNotificationRepository;
@@ -161,7 +162,7 @@ public class MainForm : Form
                 {
                     _orderRepository = new OrderRepository(_databaseManager);
                     _serverClient = new ServerApiClient(_config);
-                    _orderQueue = new OrderQueueManager(_orderRepository);
+                    _orderQueue = new OrderQueueManager(_orderRepository, _errorLogger);
                     // WorkflowService запускается в StartSerialPortAutomatically() после Start(), чтобы ComOrderSender был создан
                 }
             }
@@ -807,6 +808,11 @@ public class MainForm : Form
             {
                 _rawByteBuffer.RemoveAt(0);
             }
+            else if (_rawByteBuffer[0] != ASTM_STX)
+            {
+                // Посторонний байт вне блока (NAK, CR и т.п.) — отбрасываем, иначе разбор остановится
+                _rawByteBuffer.RemoveAt(0);
+            }
             else
             {
                 int etxEtbEnd = FindCompleteAstmBlock();
@@ -933,6 +939,10 @@ public class MainForm : Form
             var (messageToParse, rawToRemove) = ExtractFirstCompleteMessage(bufferText);
             if (string.IsNullOrEmpty(messageToParse))
                 return;
+            // Предыдущее сообщение ещё в буфере, пока оно сохраняется и отправляется: его вызов разберёт остальное
+            if (_isProcessingMessage)
+                return;
+            _isProcessingMessage = true;
 
             // Парсим сообщение
             var result = _parser!.Parse(messageToParse);
@@ -1050,6 +1060,7 @@ public class MainForm : Form
         }
         catch (Exception ex)
         {
+            _isProcessingMessage = false;
             SafeAppendParsed($"{Environment.NewLine}=== Parse Error: {ex.Message} ==={Environment.NewLine}");
             _errorLogger.LogError($"Parse error: {ex.Message}", ex, "VB1Err005");
         }
@@ -1128,10 +1139,11 @@ public class MainForm : Form
     }
 
     /// <summary>
-    /// Удаляет уже обработанный сырой кусок из _textBuffer.
+    /// Удаляет уже обработанный сырой кусок из _textBuffer; после этого можно разбирать следующее сообщение.
     /// </summary>
     private void RemoveProcessedMessage(string processedMessage)
     {
+        _isProcessingMessage = false;
         if (string.IsNullOrEmpty(processedMessage)) return;
 
         var bufferText = _textBuffer.ToString();
@@ -1204,7 +1216,7 @@ public class MainForm : Form
                     _orderRepository = new OrderRepository(_databaseManager);
                     _serverClient?.Dispose();
                     _serverClient = new ServerApiClient(_config);
-                    _orderQueue = new OrderQueueManager(_orderRepository);
+                    _orderQueue = new OrderQueueManager(_orderRepository, _errorLogger);
                 }
             }
 
@@ -1222,6 +1234,7 @@ public class MainForm : Form
             if (_portManager != null && portChanged)
             {
                 _portManager.Stop(); _portManager.Dispose(); _portManager = null;
+                _workflowService?.Stop(); _workflowService?.Dispose(); _workflowService = null;
                 StartSerialPortAutomatically();
             }
             else if (_portManager == null) StartSerialPortAutomatically();
