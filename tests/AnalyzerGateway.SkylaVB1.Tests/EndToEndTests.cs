@@ -55,12 +55,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
             using (var adapter = new MllpListener(hl7 => secondSessionSent.Wait(10000) ? "MSH|^~\\&|LIS|||||||ACK|1|P|2.5\rMSA|AA|" + hl7.Split('|')[9] + "\r" : null))
             {
                 var configPath = TestSupport.WriteConfig(adapter.Port, analyzerPort);
-                var form = UiThread.Run(() =>
-                {
-                    var mainForm = new MainForm();
-                    mainForm.Show();
-                    return mainForm;
-                });
+                var form = TestSupport.StartMainForm();
                 try
                 {
                     using (var analyzer = new TcpClient("127.0.0.1", analyzerPort))
@@ -91,11 +86,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
                 }
                 finally
                 {
-                    form.Invoke(new Action(() =>
-                    {
-                        typeof(MainForm).GetField("_isClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
-                        form.Close();
-                    }));
+                    TestSupport.CloseMainForm(form);
                     File.Delete(configPath);
                 }
             }

@@ -32,12 +32,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
         public void Settings_KeepEditsAfterAFailedCheckAndReplaceTheOrderWorkflowOnANewAnalyzerPort()
         {
             var configPath = TestSupport.WriteConfig(TestSupport.FreePort(), TestSupport.FreePort());
-            var form = UiThread.Run(() =>
-            {
-                var mainForm = new MainForm();
-                mainForm.Show();
-                return mainForm;
-            });
+            var form = TestSupport.StartMainForm();
             try
             {
                 var oldWorkflow = UiThread.Run(() => Field<object>(form, "_workflowService"));
@@ -66,13 +61,7 @@ namespace AnalyzerGateway.SkylaVB1.Tests
             }
             finally
             {
-                form.Invoke(new Action(() =>
-                {
-                    foreach (var dialog in Application.OpenForms.OfType<SettingsForm>().ToList())
-                        dialog.Close();
-                    typeof(MainForm).GetField("_isClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
-                    form.Close();
-                }));
+                TestSupport.CloseMainForm(form);
                 File.Delete(configPath);
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -41,6 +42,23 @@ namespace AnalyzerGateway.SkylaVB1.Tests
                 ",\"PollingIntervalSeconds\":300,\"LogRetentionDays\":90,\"NotificationsEnabled\":false,\"NotificationsPollingIntervalSeconds\":60}");
             return configPath;
         }
+
+        /// <summary>Starts the program's main window on the UI thread, as Program does.</summary>
+        public static MainForm StartMainForm() => UiThread.Run(() =>
+        {
+            var mainForm = new MainForm();
+            mainForm.Show();
+            return mainForm;
+        });
+
+        /// <summary>Closes any settings dialog left open and then the main window for real (not to the tray).</summary>
+        public static void CloseMainForm(MainForm form) => form.Invoke(new Action(() =>
+        {
+            foreach (var dialog in Application.OpenForms.OfType<SettingsForm>().ToList())
+                dialog.Close();
+            typeof(MainForm).GetField("_isClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, true);
+            form.Close();
+        }));
 
         public static async Task<T> WithTimeout<T>(Task<T> task, int ms = 10000)
         {

@@ -410,11 +410,12 @@ namespace AnalyzerGateway.SkylaVB1.Clients
             using (var ms = new System.IO.MemoryStream())
             {
                 var buffer = new byte[1024];
+                // NetworkStream не отменяет начатое чтение по токену: чтение ограничивает ожидание до таймаута
+                var timeout = Task.Delay(Timeout.Infinite, cts.Token);
                 while (true)
                 {
-                    // NetworkStream не отменяет начатое чтение по токену: ожидание ограничивает таймаут
                     var readTask = stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
-                    if (await Task.WhenAny(readTask, Task.Delay(Timeout.Infinite, cts.Token)) != readTask)
+                    if (await Task.WhenAny(readTask, timeout) != readTask)
                         throw new OperationCanceledException(cts.Token);
                     var bytesRead = await readTask;
                     if (bytesRead == 0) break;
