@@ -21,8 +21,6 @@ using AnalyzerGateway.SkylaVB1.Data;
 using AnalyzerGateway.SkylaVB1.Models;
 using AnalyzerGateway.SkylaVB1.Parsers;
 using AnalyzerGateway.SkylaVB1.Services;
-using SkylaVb1ConfigurationEntity = AnalyzerGateway.SkylaVB1.Configuration.SkylaVb1Configuration;
-using TcpAnalyzerServerEntity = AnalyzerGateway.SkylaVB1.Communication.TcpAnalyzerServer;
 
 namespace AnalyzerGateway.SkylaVB1;
 
@@ -44,10 +42,10 @@ public class MainForm : Form
     private static readonly Color NotificationButtonUnreadBack = Color.FromArgb(255, 248, 210);
     private static readonly Color NotificationButtonUnreadFore = Color.FromArgb(180, 85, 0);
 
-    private TcpAnalyzerServerEntity? _portManager;
+    private TcpAnalyzerServer? _analyzerServer;
     private ISkylaVb1AstmParser? _parser;
     private IRemoteAdapterClient? _adapterClient;
-    private SkylaVb1ConfigurationEntity? _config;
+    private SkylaVb1Configuration? _config;
     private ErrorLogger? _errorLogger;
     private AdapterMonitor? _adapterMonitor;
     private SkylaVb1DatabaseManager? _databaseManager;
@@ -108,14 +106,14 @@ public class MainForm : Form
         Icon = SystemIcons.Application;
         InitializeNotifyIcon();
         InitializeNotifications();
-        StartSerialPortAutomatically();
+        StartAnalyzerServer();
         StartNotificationsPolling();
         CheckConfigurationAndStart();
     }
 
     private bool ShowInitialSettings()
     {
-        using var settingsForm = new SettingsForm(new SkylaVb1ConfigurationEntity(), isInitialMode: true, null);
+        using var settingsForm = new SettingsForm(new SkylaVb1Configuration(), isInitialMode: true, null);
         if (settingsForm.ShowDialog() == DialogResult.OK)
         {
             SkylaVb1ConfigurationManager.SaveConfiguration(settingsForm.GetConfiguration());
@@ -163,7 +161,7 @@ public class MainForm : Form
                     _orderRepository = new OrderRepository(_databaseManager);
                     _serverClient = new ServerApiClient(_config);
                     _orderQueue = new OrderQueueManager(_orderRepository, _errorLogger);
-                    // WorkflowService запускается в StartSerialPortAutomatically() после Start(), чтобы ComOrderSender был создан
+                    // WorkflowService запускается в StartAnalyzerServer() после Start(), чтобы ComOrderSender был создан
                 }
             }
             catch (Exception ex)
@@ -173,21 +171,21 @@ public class MainForm : Form
         }
     }
 
-    private void StartSerialPortAutomatically()
+    private void StartAnalyzerServer()
     {
         var validator = new SkylaVb1ConfigValidator(_config!);
         if (!validator.Validate().IsValid)
             return;
         try
         {
-            _portManager = new TcpAnalyzerServerEntity();
-            _portManager.DataReceived += PortManager_DataReceived;
-            _portManager.ErrorOccurred += PortManager_ErrorOccurred;
-            _portManager.ClientConnected += PortManager_ClientConnected;
-            _portManager.ClientDisconnected += PortManager_ClientDisconnected;
+            _analyzerServer = new TcpAnalyzerServer();
+            _analyzerServer.DataReceived += AnalyzerServer_DataReceived;
+            _analyzerServer.ErrorOccurred += AnalyzerServer_ErrorOccurred;
+            _analyzerServer.ClientConnected += AnalyzerServer_ClientConnected;
+            _analyzerServer.ClientDisconnected += AnalyzerServer_ClientDisconnected;
             _rawByteBuffer.Clear();
-            _portManager.Start(_config!.AnalyzerPort);
-            _comOrderSender = new ComOrderSender(_portManager);
+            _analyzerServer.Start(_config!.AnalyzerPort);
+            _comOrderSender = new ComOrderSender(_analyzerServer);
             _comOrderSender.DataSent += ComOrderSender_DataSent;
 
             if (!string.IsNullOrWhiteSpace(_config!.ServerBaseUrl) && _orderRepository != null && _serverClient != null && _orderQueue != null)
@@ -222,11 +220,10 @@ public class MainForm : Form
 
     private void InitializeNotifyIcon()
     {
-        var icon = SystemIcons.Application;
         _notifyIconContainer = new System.ComponentModel.Container();
         _notifyIcon = new NotifyIcon(_notifyIconContainer)
         {
-            Icon = icon,
+            Icon = SystemIcons.Application,
             Text = APPLICATION_NAME,
             Visible = true
         };
@@ -537,7 +534,7 @@ public class MainForm : Form
         {
             Text = "",
             Location = new Point(20, 20 + menuHeight + 7),
-            Size = new Size(ToolbarButtonGap, ToolbarButtonGap),
+            Size = new Size(10, 10),
             BackColor = Color.Gray,
             BorderStyle = BorderStyle.FixedSingle
         };
@@ -546,7 +543,7 @@ public class MainForm : Form
         lblAdapterStatus = new Label
         {
             Text = "Адаптер",
-            Location = new Point(ToolbarButtonHeight, 20 + menuHeight),
+            Location = new Point(35, 20 + menuHeight),
             Size = new Size(150, 28)
         };
         Controls.Add(lblAdapterStatus);
@@ -719,7 +716,7 @@ public class MainForm : Form
         {
             if (_config.AnalyzerPort <= 0)
                 return "Не задан порт анализатора.\r\n\r\nУкажите порт в настройках и перезапустите клиент. Опрос заказов запускается после запуска TCP-сервера (URL сервера может быть указан верно).";
-            if (_portManager == null)
+            if (_analyzerServer == null)
                 return "TCP-сервер не запущен.\r\n\r\nПерезапустите клиент. URL сервера при этом может быть настроен и проверен в настройках.";
             return "Опрос заказов с сервера не запущен.\r\n\r\nПерезапустите клиент после настройки порта и URL.";
         }
@@ -727,11 +724,11 @@ public class MainForm : Form
         return null;
     }
 
-    private void PortManager_DataReceived(object? sender, byte[] data)
+    private void AnalyzerServer_DataReceived(object? sender, byte[] data)
     {
         if (this.InvokeRequired)
         {
-            this.Invoke(new Action<object?, byte[]>(PortManager_DataReceived), sender, data);
+            this.Invoke(new Action<object?, byte[]>(AnalyzerServer_DataReceived), sender, data);
         }
         else
         {
@@ -905,9 +902,9 @@ public class MainForm : Form
     {
         try
         {
-            if (_portManager != null && _portManager.IsOpen)
+            if (_analyzerServer != null && _analyzerServer.IsOpen)
             {
-                _portManager.SendData(new byte[] { ASTM_ACK });
+                _analyzerServer.SendData(new byte[] { ASTM_ACK });
             }
         }
         catch (Exception ex)
@@ -979,10 +976,9 @@ public class MainForm : Form
                     }
                 }
 
-                string? iidToSend = null;
                 // Формируем HL7 и сохраняем в БД
                 byte[] hl7Message = Hl7MessageBuilder.BuildHl7Message(
-                    result!, result.SpecimenId, _config!.EquipmentId, orderUuid, orderUritId, iidToSend);
+                    result!, result.SpecimenId, _config!.EquipmentId, orderUuid, orderUritId, iid: null);
                 string hl7MessageText = Encoding.UTF8.GetString(hl7Message);
                 if (_analysisResultRepository != null)
                 {
@@ -991,8 +987,8 @@ public class MainForm : Form
                 }
 
                 // Отправляем на сервер (HL7), иначе — в адаптер
-                bool useC10StyleSend = _serverClient != null;
-                if (!useC10StyleSend && _adapterMonitor != null && !_adapterMonitor.IsOnline)
+                bool sendThroughServer = _serverClient != null;
+                if (!sendThroughServer && _adapterMonitor != null && !_adapterMonitor.IsOnline)
                 {
                     SafeAppendParsed($"{Environment.NewLine}=== Adapter offline - skipping send ==={Environment.NewLine}");
                     RemoveProcessedMessage(rawToRemove!);
@@ -1001,14 +997,14 @@ public class MainForm : Form
                     return;
                 }
 
-                EasyAnalyzerGateway.Core.Models.SendResult sendResult;
-                if (useC10StyleSend)
+                SendResult sendResult;
+                if (sendThroughServer)
                 {
                     var tcpResponse = await _serverClient!.SendHl7MessageAsync(hl7Message);
-                    sendResult = new EasyAnalyzerGateway.Core.Models.SendResult
+                    sendResult = new SendResult
                     {
                         Success = tcpResponse?.IsSuccess ?? false,
-                        Status = tcpResponse?.IsSuccess == true ? EasyAnalyzerGateway.Core.Models.AckStatus.Accepted : EasyAnalyzerGateway.Core.Models.AckStatus.Error,
+                        Status = tcpResponse?.IsSuccess == true ? AckStatus.Accepted : AckStatus.Error,
                         Message = !string.IsNullOrWhiteSpace(tcpResponse?.Message) ? tcpResponse!.Message : (tcpResponse?.IsSuccess == true ? "AA" : "Send failed"),
                         RawAck = null,
                         AckControlId = null
@@ -1019,22 +1015,18 @@ public class MainForm : Form
                     sendResult = await _adapterClient!.SendResultAsync(result, null);
                 }
 
-                bool sendSuccess = sendResult.Success;
-                string sendMsg = sendResult.Message;
-                int resultsCount = result.Results.Count;
-                byte[]? hl7ForLog = hl7Message;
                 SafeUpdateAfterSend(() =>
                 {
-                    if (sendSuccess)
+                    if (sendResult.Success)
                     {
                         txtParsedResults.AppendText($"{Environment.NewLine}=== Results sent successfully ==={Environment.NewLine}");
-                        SafeSetStatus($"Results sent: {resultsCount} analytes");
+                        SafeSetStatus($"Results sent: {result.Results.Count} analytes");
                     }
                     else
                     {
-                        txtParsedResults.AppendText($"{Environment.NewLine}=== Adapter response: {sendMsg} ==={Environment.NewLine}");
-                        SafeSetStatus($"Error: {sendMsg}");
-                        _errorLogger!.LogError("Failed to send results", sendResult, result.SpecimenId, _config!.AdapterHost, _config.AdapterPort, hl7ForLog, "VB1Err009");
+                        txtParsedResults.AppendText($"{Environment.NewLine}=== Adapter response: {sendResult.Message} ==={Environment.NewLine}");
+                        SafeSetStatus($"Error: {sendResult.Message}");
+                        _errorLogger!.LogError("Failed to send results", sendResult, result.SpecimenId, _config!.AdapterHost, _config.AdapterPort, hl7Message, "VB1Err009");
                     }
                     RemoveProcessedMessage(rawToRemove!);
                     if (_textBuffer.Length > 0)
@@ -1161,7 +1153,7 @@ public class MainForm : Form
     /// <summary>
     /// Отображает результат парсинга в окне "Parsed Results"
     /// </summary>
-    private void DisplayParsedResult(EasyAnalyzerGateway.Core.Models.AnalysisResult result, string rawData)
+    private void DisplayParsedResult(AnalysisResult result, string rawData)
     {
         txtParsedResults.AppendText($"{Environment.NewLine}=== PARSED RESULT ==={Environment.NewLine}{Environment.NewLine}");
         txtParsedResults.AppendText($"Specimen ID: {result.SpecimenId}{Environment.NewLine}");
@@ -1231,13 +1223,13 @@ public class MainForm : Form
             _adapterMonitor = new AdapterMonitor(_config, _errorLogger);
             _adapterMonitor.StatusChanged += AdapterMonitor_StatusChanged;
             bool portChanged = currentPort != _config.AnalyzerPort;
-            if (_portManager != null && portChanged)
+            if (_analyzerServer != null && portChanged)
             {
-                _portManager.Stop(); _portManager.Dispose(); _portManager = null;
+                _analyzerServer.Stop(); _analyzerServer.Dispose(); _analyzerServer = null;
                 _workflowService?.Stop(); _workflowService?.Dispose(); _workflowService = null;
-                StartSerialPortAutomatically();
+                StartAnalyzerServer();
             }
-            else if (_portManager == null) StartSerialPortAutomatically();
+            else if (_analyzerServer == null) StartAnalyzerServer();
             else
             {
                 _adapterMonitor.Start();
@@ -1290,27 +1282,27 @@ public class MainForm : Form
         }
         else
         {
-            MessageBox.Show(this, $"Ошибка: {errorMessage}", $"Skyla VB1 - Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(this, $"Ошибка: {errorMessage}", "Skyla VB1 - Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
-    private void PortManager_ErrorOccurred(object? sender, string error)
+    private void AnalyzerServer_ErrorOccurred(object? sender, string error)
     {
-        if (this.InvokeRequired) { this.Invoke(new Action(() => PortManager_ErrorOccurred(sender, error))); return; }
+        if (this.InvokeRequired) { this.Invoke(new Action(() => AnalyzerServer_ErrorOccurred(sender, error))); return; }
         _errorLogger?.LogError($"Analyzer connection error: {error}", "VB1Err003");
         txtParsedResults.AppendText($"{Environment.NewLine}=== Analyzer error: {error} ==={Environment.NewLine}");
     }
 
-    private void PortManager_ClientConnected(object? sender, string remote)
+    private void AnalyzerServer_ClientConnected(object? sender, string remote)
     {
-        if (this.InvokeRequired) { this.Invoke(new Action(() => PortManager_ClientConnected(sender, remote))); return; }
+        if (this.InvokeRequired) { this.Invoke(new Action(() => AnalyzerServer_ClientConnected(sender, remote))); return; }
         _errorLogger?.LogWarning($"Analyzer TCP connected: {remote}");
         SafeAppendParsed($"{Environment.NewLine}[ASTM] Analyzer connected from {remote}{Environment.NewLine}");
     }
 
-    private void PortManager_ClientDisconnected(object? sender, string remote)
+    private void AnalyzerServer_ClientDisconnected(object? sender, string remote)
     {
-        if (this.InvokeRequired) { this.Invoke(new Action(() => PortManager_ClientDisconnected(sender, remote))); return; }
+        if (this.InvokeRequired) { this.Invoke(new Action(() => AnalyzerServer_ClientDisconnected(sender, remote))); return; }
         _errorLogger?.LogWarning($"Analyzer TCP disconnected: {remote}");
         SafeAppendParsed($"{Environment.NewLine}[ASTM] Analyzer disconnected ({remote}){Environment.NewLine}");
     }
@@ -1339,8 +1331,8 @@ public class MainForm : Form
             }
             _notifyIconContainer?.Dispose();
             _notifyIconContainer = null;
-            _portManager?.Stop();
-            _portManager?.Dispose();
+            _analyzerServer?.Stop();
+            _analyzerServer?.Dispose();
             _adapterMonitor?.Stop();
             _adapterMonitor?.Dispose();
             base.OnFormClosing(e);
