@@ -17,6 +17,7 @@ using EasyAnalyzerGateway.Core.Models;
 using AnalyzerGateway.SkylaVB1.Clients;
 using AnalyzerGateway.SkylaVB1.Communication;
 using AnalyzerGateway.SkylaVB1.Configuration;
+using AnalyzerGateway.SkylaVB1.Constants;
 using AnalyzerGateway.SkylaVB1.Data;
 using AnalyzerGateway.SkylaVB1.Models;
 using AnalyzerGateway.SkylaVB1.Parsers;
@@ -129,7 +130,7 @@ public class MainForm : Form
         if (_config == null)
         {
             var tempLogger = new ErrorLogger("UNKNOWN", "logs", 90, "skylavb1");
-            tempLogger.LogError("Ошибка загрузки конфигурации.", "VB1Err012");
+            tempLogger.LogError("Ошибка загрузки конфигурации.", SkylaVb1ErrorCodes.CONFIG_LOAD_FAILED);
             MessageBox.Show("Ошибка загрузки конфигурации.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
             Application.Exit();
             return;
@@ -166,7 +167,7 @@ public class MainForm : Form
             }
             catch (Exception ex)
             {
-                _errorLogger.LogError($"Failed to initialize database: {ex.Message}", ex, "VB1Err010");
+                _errorLogger.LogError($"Failed to initialize database: {ex.Message}", ex, SkylaVb1ErrorCodes.DATABASE_INIT_FAILED);
             }
         }
     }
@@ -214,7 +215,7 @@ public class MainForm : Form
         }
         catch (Exception ex)
         {
-            _errorLogger!.LogError($"Ошибка при запуске TCP-сервера (порт {_config!.AnalyzerPort}): {ex.Message}", ex, "VB1Err002");
+            _errorLogger!.LogError($"Ошибка при запуске TCP-сервера (порт {_config!.AnalyzerPort}): {ex.Message}", ex, SkylaVb1ErrorCodes.COM_PORT_OPEN_FAILED);
         }
     }
 
@@ -665,7 +666,7 @@ public class MainForm : Form
             {
                 var responseMessage = response.Message ?? "Неизвестная ошибка";
                 lblStatus.Text = $"Ошибка: {responseMessage}";
-                _errorLogger?.LogError($"Ошибка ручного запроса заказов. HTTP={response.StatusCode}, URL={_config?.ServerBaseUrl ?? "N/A"}, Message={responseMessage}", "VB1Err015");
+                _errorLogger?.LogError($"Ошибка ручного запроса заказов. HTTP={response.StatusCode}, URL={_config?.ServerBaseUrl ?? "N/A"}, Message={responseMessage}", SkylaVb1ErrorCodes.WORKFLOW_POLL_FAILED);
                 var userMessage = $"Ошибка запроса заказов: {responseMessage}";
                 if (response.StatusCode == 0)
                     userMessage += "\r\n\r\nСервер недоступен или истек таймаут. Проверьте URL и сеть.";
@@ -677,7 +678,7 @@ public class MainForm : Form
         catch (Exception ex)
         {
             lblStatus.Text = $"Ошибка: {ex.Message}";
-            _errorLogger?.LogError($"Исключение при ручном запросе заказов: {ex.Message}", ex, "VB1Err015");
+            _errorLogger?.LogError($"Исключение при ручном запросе заказов: {ex.Message}", ex, SkylaVb1ErrorCodes.WORKFLOW_POLL_FAILED);
             MessageBox.Show($"Ошибка запроса заказов: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
@@ -759,7 +760,7 @@ public class MainForm : Form
                 // Проверяем размер буфера
                 if (_textBuffer.Length > MAX_BUFFER_SIZE)
                 {
-                    _errorLogger?.LogWarning($"Buffer overflow ({_textBuffer.Length} bytes)", "VB1Err007");
+                    _errorLogger?.LogWarning($"Buffer overflow ({_textBuffer.Length} bytes)", SkylaVb1ErrorCodes.BUFFER_OVERFLOW);
                     txtParsedResults.AppendText($"{Environment.NewLine}=== WARNING: Buffer overflow ==={Environment.NewLine}");
                     _textBuffer.Clear();
                     _rawByteBuffer.Clear();
@@ -770,7 +771,7 @@ public class MainForm : Form
             }
             catch (Exception ex)
             {
-                _errorLogger?.LogError($"Ошибка обработки данных: {ex.Message}", ex, "VB1Err004", _config?.AnalyzerPort.ToString());
+                _errorLogger?.LogError($"Ошибка обработки данных: {ex.Message}", ex, SkylaVb1ErrorCodes.COM_DATA_RECEIVED_ERROR, _config?.AnalyzerPort.ToString());
                 txtParsedResults.AppendText($"{Environment.NewLine}=== Error: {ex.Message} ==={Environment.NewLine}");
             }
         }
@@ -909,7 +910,7 @@ public class MainForm : Form
         }
         catch (Exception ex)
         {
-            _errorLogger?.LogError($"Ошибка отправки ACK: {ex.Message}", ex, "VB1Err006", _config?.AnalyzerPort.ToString());
+            _errorLogger?.LogError($"Ошибка отправки ACK: {ex.Message}", ex, SkylaVb1ErrorCodes.ASTM_ACK_SEND_FAILED, _config?.AnalyzerPort.ToString());
         }
     }
 
@@ -983,7 +984,7 @@ public class MainForm : Form
                 if (_analysisResultRepository != null)
                 {
                     try { await _analysisResultRepository.SaveAnalysisResultAsync(result!, null, _config!.EquipmentId, messageToParse, hl7MessageText, null); }
-                    catch (Exception dbEx) { _errorLogger!.LogError($"DB save error: {dbEx.Message}", dbEx, "VB1Err011"); }
+                    catch (Exception dbEx) { _errorLogger!.LogError($"DB save error: {dbEx.Message}", dbEx, SkylaVb1ErrorCodes.DATABASE_SAVE_FAILED); }
                 }
 
                 // Отправляем на сервер (HL7), иначе — в адаптер
@@ -1026,7 +1027,7 @@ public class MainForm : Form
                     {
                         txtParsedResults.AppendText($"{Environment.NewLine}=== Adapter response: {sendResult.Message} ==={Environment.NewLine}");
                         SafeSetStatus($"Error: {sendResult.Message}");
-                        _errorLogger!.LogError("Failed to send results", sendResult, result.SpecimenId, _config!.AdapterHost, _config.AdapterPort, hl7Message, "VB1Err009");
+                        _errorLogger!.LogError("Failed to send results", sendResult, result.SpecimenId, _config!.AdapterHost, _config.AdapterPort, hl7Message, SkylaVb1ErrorCodes.ADAPTER_SEND_FAILED);
                     }
                     RemoveProcessedMessage(rawToRemove!);
                     if (_textBuffer.Length > 0)
@@ -1054,7 +1055,7 @@ public class MainForm : Form
         {
             _isProcessingMessage = false;
             SafeAppendParsed($"{Environment.NewLine}=== Parse Error: {ex.Message} ==={Environment.NewLine}");
-            _errorLogger.LogError($"Parse error: {ex.Message}", ex, "VB1Err005");
+            _errorLogger.LogError($"Parse error: {ex.Message}", ex, SkylaVb1ErrorCodes.PARSE_ERROR);
         }
     }
 
@@ -1201,7 +1202,7 @@ public class MainForm : Form
                         _databaseManager = new SkylaVb1DatabaseManager(dbPath);
                         _databaseManager.InitializeDatabase();
                     }
-                    catch (Exception ex) { _errorLogger!.LogError($"Failed to init DB: {ex.Message}", ex, "VB1Err010"); }
+                    catch (Exception ex) { _errorLogger!.LogError($"Failed to init DB: {ex.Message}", ex, SkylaVb1ErrorCodes.DATABASE_INIT_FAILED); }
                 }
                 if (_databaseManager != null)
                 {
@@ -1289,7 +1290,7 @@ public class MainForm : Form
     private void AnalyzerServer_ErrorOccurred(object? sender, string error)
     {
         if (this.InvokeRequired) { this.Invoke(new Action(() => AnalyzerServer_ErrorOccurred(sender, error))); return; }
-        _errorLogger?.LogError($"Analyzer connection error: {error}", "VB1Err003");
+        _errorLogger?.LogError($"Analyzer connection error: {error}", SkylaVb1ErrorCodes.COM_PORT_ERROR);
         txtParsedResults.AppendText($"{Environment.NewLine}=== Analyzer error: {error} ==={Environment.NewLine}");
     }
 

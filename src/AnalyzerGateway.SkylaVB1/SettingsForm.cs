@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using AnalyzerGateway.SkylaVB1.Configuration;
+using AnalyzerGateway.SkylaVB1.Constants;
 using AnalyzerGateway.SkylaVB1.Services;
 using AnalyzerGateway.SkylaVB1.Clients;
 using AnalyzerGateway.SkylaVB1.Models;
@@ -146,7 +147,7 @@ namespace AnalyzerGateway.SkylaVB1
             {
                 Location = new Point(fieldX, y),
                 Size = new Size(fieldWidth, 20),
-                MaxLength = 128
+                MaxLength = SkylaVb1EquipmentIdLimits.MaxLength
             };
             txtEquipmentId.TextChanged += TxtEquipmentId_TextChanged;
             Controls.Add(lblEquipmentId);
@@ -155,7 +156,7 @@ namespace AnalyzerGateway.SkylaVB1
             // Подсказка под полем
             Label lblEquipmentIdHint = new Label
             {
-                Text = "(5-128 символов: A-Z, a-z, 0-9, -, _)",
+                Text = SkylaVb1EquipmentIdLimits.HintText,
                 Location = new Point(fieldX, y + 22),
                 Size = new Size(fieldWidth, 20),
                 ForeColor = Color.Gray,
@@ -306,16 +307,16 @@ namespace AnalyzerGateway.SkylaVB1
 
         private void LoadSettings()
         {
-            txtAdapterPort.Text = _config.AdapterPort > 0 ? _config.AdapterPort.ToString() : 5067.ToString();
-            txtServerBaseUrl.Text = _config.ServerBaseUrl ?? "http://203.0.113.10:2233";
-            txtPollingInterval.Text = _config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds.ToString() : 30.ToString();
-            txtAnalyzerPort.Text = _config.AnalyzerPort > 0 ? _config.AnalyzerPort.ToString() : 5068.ToString();
+            txtAdapterPort.Text = _config.AdapterPort > 0 ? _config.AdapterPort.ToString() : SkylaVb1Constants.DEFAULT_ADAPTER_PORT.ToString();
+            txtServerBaseUrl.Text = _config.ServerBaseUrl ?? SkylaVb1Constants.DEFAULT_SERVER_BASE_URL;
+            txtPollingInterval.Text = _config.PollingIntervalSeconds > 0 ? _config.PollingIntervalSeconds.ToString() : SkylaVb1Constants.DEFAULT_POLLING_INTERVAL_SECONDS.ToString();
+            txtAnalyzerPort.Text = _config.AnalyzerPort > 0 ? _config.AnalyzerPort.ToString() : SkylaVb1Constants.DEFAULT_ANALYZER_PORT.ToString();
             txtEquipmentId.Text = _config.EquipmentId ?? string.Empty;
             txtLogRetentionDays.Text = _config.LogRetentionDays.ToString();
             if (chkNotificationsEnabled != null) chkNotificationsEnabled.Checked = _config.NotificationsEnabled;
             var npi = _config.NotificationsPollingIntervalSeconds;
-            if (npi < 15 || npi > 3600)
-                npi = 60;
+            if (npi < SkylaVb1Constants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS || npi > SkylaVb1Constants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
+                npi = SkylaVb1Constants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
             if (txtNotificationsPollingInterval != null) txtNotificationsPollingInterval.Text = npi.ToString();
         }
 
@@ -339,9 +340,9 @@ namespace AnalyzerGateway.SkylaVB1
             else
             {
                 var equipmentId = txtEquipmentId.Text.Trim();
-                if (equipmentId.Length < 5 || equipmentId.Length > 128)
+                if (equipmentId.Length < SkylaVb1EquipmentIdLimits.MinLength || equipmentId.Length > SkylaVb1EquipmentIdLimits.MaxLength)
                 {
-                    errors.Add($"Код оборудования (должен быть от {5} до {128} символов)");
+                    errors.Add($"Код оборудования (должен быть от {SkylaVb1EquipmentIdLimits.MinLength} до {SkylaVb1EquipmentIdLimits.MaxLength} символов)");
                 }
                 else if (!IsValidEquipmentId(equipmentId))
                 {
@@ -365,7 +366,7 @@ namespace AnalyzerGateway.SkylaVB1
                 else
                 {
                     int interval;
-                    if (!int.TryParse(txtPollingInterval.Text.Trim(), out interval) || interval < 5 || interval > 300)
+                    if (!int.TryParse(txtPollingInterval.Text.Trim(), out interval) || interval < SkylaVb1Constants.MIN_POLLING_INTERVAL_SECONDS || interval > SkylaVb1Constants.MAX_POLLING_INTERVAL_SECONDS)
                         errors.Add("Интервал опроса: число от 5 до 300 секунд");
                 }
             }
@@ -378,8 +379,8 @@ namespace AnalyzerGateway.SkylaVB1
                 else
                 {
                     var npiStr = txtNotificationsPollingInterval?.Text;
-                    if (!(int.TryParse(npiStr, out int npi)) || npi < 15 || npi > 3600)
-                        errors.Add($"Интервал опроса уведомлений: от {15} до {3600} секунд");
+                    if (!(int.TryParse(npiStr, out int npi)) || npi < SkylaVb1Constants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS || npi > SkylaVb1Constants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
+                        errors.Add($"Интервал опроса уведомлений: от {SkylaVb1Constants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS} до {SkylaVb1Constants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS} секунд");
                 }
             }
 
@@ -400,10 +401,10 @@ namespace AnalyzerGateway.SkylaVB1
 
                 int pollingInterval;
                 _config.PollingIntervalSeconds = int.TryParse(txtPollingInterval.Text.Trim(), out pollingInterval) 
-                    && pollingInterval >= 5
-                    && pollingInterval <= 300
+                    && pollingInterval >= SkylaVb1Constants.MIN_POLLING_INTERVAL_SECONDS
+                    && pollingInterval <= SkylaVb1Constants.MAX_POLLING_INTERVAL_SECONDS
                     ? pollingInterval 
-                    : 30;
+                    : SkylaVb1Constants.DEFAULT_POLLING_INTERVAL_SECONDS;
 
                 _config.AnalyzerPort = int.Parse(txtAnalyzerPort.Text.Trim());
                 _config.EquipmentId = txtEquipmentId.Text.Trim();
@@ -411,9 +412,9 @@ namespace AnalyzerGateway.SkylaVB1
                 _config.SendingApplication = "Local adapter SkylaVB1";
                 _config.NotificationsEnabled = chkNotificationsEnabled != null && chkNotificationsEnabled.Checked;
                 int np;
-                _config.NotificationsPollingIntervalSeconds = int.TryParse(txtNotificationsPollingInterval?.Text?.Trim(), out np) && np >= 15 && np <= 3600
+                _config.NotificationsPollingIntervalSeconds = int.TryParse(txtNotificationsPollingInterval?.Text?.Trim(), out np) && np >= SkylaVb1Constants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS && np <= SkylaVb1Constants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS
                     ? np
-                    : 60;
+                    : SkylaVb1Constants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
 
                 DialogResult = DialogResult.OK;
                 Close();
@@ -453,8 +454,8 @@ namespace AnalyzerGateway.SkylaVB1
             {
                 txt.BackColor = Color.White;
             }
-            else if (filtered.Length >= 5 && 
-                     filtered.Length <= 128)
+            else if (filtered.Length >= SkylaVb1EquipmentIdLimits.MinLength && 
+                     filtered.Length <= SkylaVb1EquipmentIdLimits.MaxLength)
             {
                 txt.BackColor = Color.LightGreen; // Valid
             }
@@ -475,8 +476,8 @@ namespace AnalyzerGateway.SkylaVB1
         private bool IsValidEquipmentId(string id)
         {
             if (string.IsNullOrEmpty(id) || 
-                id.Length < 5 || 
-                id.Length > 128)
+                id.Length < SkylaVb1EquipmentIdLimits.MinLength || 
+                id.Length > SkylaVb1EquipmentIdLimits.MaxLength)
                 return false;
 
             foreach (char c in id)
@@ -577,7 +578,7 @@ namespace AnalyzerGateway.SkylaVB1
             try
             {
                 // Создаём временный конфиг с текущими значениями
-                var testConfig = new AnalyzerGateway.SkylaVB1.Configuration.SkylaVb1Configuration
+                var testConfig = new SkylaVb1Configuration
                 {
                     ServerBaseUrl = txtServerBaseUrl.Text.Trim(),
                     EquipmentId = txtEquipmentId.Text.Trim(),

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using AnalyzerGateway.SkylaVB1.Configuration;
+using AnalyzerGateway.SkylaVB1.Constants;
 using AnalyzerGateway.SkylaVB1.Models;
 using EasyAnalyzerGateway.ClientNotifications.Api;
 
@@ -29,13 +30,13 @@ namespace AnalyzerGateway.SkylaVB1.Clients
             _config = config ?? throw new ArgumentNullException(nameof(config));
             _baseUrl = config.ServerBaseUrl?.TrimEnd('/');
             _httpClient = new HttpClient();
-            var timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : 30000;
+            var timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : SkylaVb1Constants.DEFAULT_CONNECTION_TIMEOUT_MS;
             _httpClient.Timeout = TimeSpan.FromMilliseconds(timeoutMs);
 
             // Basic auth будет добавляться при каждом запросе
             if (!string.IsNullOrEmpty(config.EquipmentId))
             {
-                var serviceCredentials = System.Convert.ToBase64String(
+                var serviceCredentials = Convert.ToBase64String(
                     Encoding.UTF8.GetBytes(config.EquipmentId + ":" + config.EquipmentId));
                 _httpClient.DefaultRequestHeaders.Authorization =
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", serviceCredentials);
@@ -260,7 +261,7 @@ namespace AnalyzerGateway.SkylaVB1.Clients
 
                 using (var client = new TcpClient())
                 {
-                    var timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : 30000;
+                    var timeoutMs = _config.TimeoutMs > 0 ? _config.TimeoutMs : SkylaVb1Constants.DEFAULT_CONNECTION_TIMEOUT_MS;
                     var connectTask = client.ConnectAsync(targetHost, targetPort);
                     var connectCompleted = await Task.WhenAny(connectTask, Task.Delay(timeoutMs));
                     if (connectCompleted != connectTask)
@@ -299,8 +300,8 @@ namespace AnalyzerGateway.SkylaVB1.Clients
                         {
                             result.IsSuccess = true;
                             result.StatusCode = 200;
-                        result.Data = true;
-                        result.Message = ack.Message;
+                            result.Data = true;
+                            result.Message = ack.Message;
                             return result;
                         }
 
@@ -579,14 +580,14 @@ namespace AnalyzerGateway.SkylaVB1.Clients
             if (string.IsNullOrWhiteSpace(hl7Message)) return "";
 
             var payload = hl7Message;
-            if (payload.Length > 0 && payload[0] == 0x0B)
+            if (payload.Length > 0 && payload[0] == MLLP_START)
                 payload = payload.Substring(1);
 
             var segments = payload.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var segment in segments)
             {
                 var cleaned = segment;
-                if (cleaned.Length > 0 && cleaned[0] == 0x0B)
+                if (cleaned.Length > 0 && cleaned[0] == MLLP_START)
                     cleaned = cleaned.Substring(1);
                 if (!cleaned.StartsWith("PID|", StringComparison.OrdinalIgnoreCase))
                     continue;

@@ -27,8 +27,8 @@ namespace AnalyzerGateway.SkylaVB1.Configuration
 
             if (string.IsNullOrWhiteSpace(_config.EquipmentId))
                 errors.Add("Код оборудования не указан");
-            else if (_config.EquipmentId.Length < 5 ||
-                     _config.EquipmentId.Length > 128)
+            else if (_config.EquipmentId.Length < SkylaVb1EquipmentIdLimits.MinLength ||
+                     _config.EquipmentId.Length > SkylaVb1EquipmentIdLimits.MaxLength)
                 errors.Add("Код оборудования должен быть от 5 до 128 символов");
             else if (!EquipmentIdRegex.IsMatch(_config.EquipmentId))
                 errors.Add("Код оборудования содержит недопустимые символы " +

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using AnalyzerGateway.SkylaVB1.Constants;
 using EasyAnalyzerGateway.Core.Adapters;
 using EasyAnalyzerGateway.ClientNotifications.Configuration;
 
@@ -15,33 +16,33 @@ namespace AnalyzerGateway.SkylaVB1.Configuration
     public class SkylaVb1Configuration : AdapterConfiguration, IClientNotificationAppConfiguration
     {
         /// <summary>URL сервера для отправки RequestPost</summary>
-        public string ServerBaseUrl { get; set; } = "http://203.0.113.10:2233";
+        public string ServerBaseUrl { get; set; } = SkylaVb1Constants.DEFAULT_SERVER_BASE_URL;
 
         /// <summary>TCP порт для подключения анализатора</summary>
-        public int AnalyzerPort { get; set; } = 5068;
+        public int AnalyzerPort { get; set; } = SkylaVb1Constants.DEFAULT_ANALYZER_PORT;
 
         /// <summary>Интервал опроса сервера на новые заявки (в секундах)</summary>
-        public int PollingIntervalSeconds { get; set; } = 30;
+        public int PollingIntervalSeconds { get; set; } = SkylaVb1Constants.DEFAULT_POLLING_INTERVAL_SECONDS;
 
         // --- Уведомления об изменении статуса заявок (настройки уведомлений) ---
 
-        public bool NotificationsEnabled { get; set; } = true;
+        public bool NotificationsEnabled { get; set; } = SkylaVb1Constants.DEFAULT_NOTIFICATIONS_ENABLED;
 
-        public int NotificationsPollingIntervalSeconds { get; set; } = 60;
+        public int NotificationsPollingIntervalSeconds { get; set; } = SkylaVb1Constants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
 
         public SkylaVb1Configuration()
         {
-            AnalyzerPort = 5068;
+            AnalyzerPort = SkylaVb1Constants.DEFAULT_ANALYZER_PORT;
             DatabasePath = "data/skylavb1.db";
-            AdapterHost = "203.0.113.10";
-            AdapterPort = 5067;
-            ServerBaseUrl = "http://203.0.113.10:2233";
-            PollingIntervalSeconds = 30;
+            AdapterHost = SkylaVb1Constants.DEFAULT_ADAPTER_HOST;
+            AdapterPort = SkylaVb1Constants.DEFAULT_ADAPTER_PORT;
+            ServerBaseUrl = SkylaVb1Constants.DEFAULT_SERVER_BASE_URL;
+            PollingIntervalSeconds = SkylaVb1Constants.DEFAULT_POLLING_INTERVAL_SECONDS;
             LogRetentionDays = 90;
 
             // Уведомления об изменении статуса заявок включены по умолчанию.
-            NotificationsEnabled = true;
-            NotificationsPollingIntervalSeconds = 60;
+            NotificationsEnabled = SkylaVb1Constants.DEFAULT_NOTIFICATIONS_ENABLED;
+            NotificationsPollingIntervalSeconds = SkylaVb1Constants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Threading.Tasks;
+using AnalyzerGateway.SkylaVB1.Constants;
 using AnalyzerGateway.SkylaVB1.Core.Data;
 using AnalyzerGateway.SkylaVB1.Models;
 
@@ -77,7 +78,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
                             command.Parameters.AddWithValue("@gender", (object)order.Gender ?? DBNull.Value);
                             command.Parameters.AddWithValue("@age", (object)order.Age ?? DBNull.Value);
                             command.Parameters.AddWithValue("@weight", (object)order.Weight ?? DBNull.Value);
-                            command.Parameters.AddWithValue("@status", "NEW");
+                            command.Parameters.AddWithValue("@status", SkylaVb1Constants.STATUS_NEW);
                             command.Parameters.AddWithValue("@hl7_message", (object)order.Hl7Message ?? DBNull.Value);
                             command.Parameters.AddWithValue("@added_at", DateTime.Now);
                             command.Parameters.AddWithValue("@updated_at", DateTime.Now);
@@ -126,7 +127,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
                     {
                         transaction.Rollback();
                         throw new DatabaseException(
-                            "VB1Err017",
+                            SkylaVb1ErrorCodes.WORKFLOW_DB_SAVE_ORDER,
                             $"DB error while saving order. uritId={order.UritId}, uuid={order.Uuid ?? "null"}",
                             @"
                 INSERT OR REPLACE INTO skylavb1_orders 
@@ -174,7 +175,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
                                     Gender = reader.IsDBNull(7) ? null : reader.GetString(7),
                                     Age = reader.IsDBNull(8) ? null : reader.GetString(8),
                                     Weight = reader.IsDBNull(9) ? null : reader.GetString(9),
-                                    Status = reader.IsDBNull(10) ? "NEW" : reader.GetString(10),
+                                    Status = reader.IsDBNull(10) ? SkylaVb1Constants.STATUS_NEW : reader.GetString(10),
                                     Hl7Message = reader.IsDBNull(11) ? null : reader.GetString(11),
                                     ResearchRequest = new List<string>()
                                 };
@@ -211,7 +212,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
             {
                 string sqlParams = "@urit_id=" + uritId;
                 throw new DatabaseException(
-                    "VB1Err018",
+                    SkylaVb1ErrorCodes.WORKFLOW_DB_GET_ORDER,
                     $"DB error while getting order by uritId. uritId={uritId}",
                     "SELECT urit_id, uuid, version, request_date, name_of_animal, name_of_owner, birth_date, gender, age, weight, status, hl7_message FROM skylavb1_orders WHERE urit_id = @urit_id;",
                     sqlParams,
@@ -234,7 +235,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
                         ORDER BY added_at ASC;",
                         connection))
                     {
-                        command.Parameters.AddWithValue("@status", "NEW");
+                        command.Parameters.AddWithValue("@status", SkylaVb1Constants.STATUS_NEW);
 
                         using (var reader = await Task.Run(() => command.ExecuteReader()))
                         {
@@ -259,7 +260,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
             {
                 string sqlParams = "@status=NEW";
                 throw new DatabaseException(
-                    "VB1Err018",
+                    SkylaVb1ErrorCodes.WORKFLOW_DB_GET_ORDER,
                     "DB error while getting new orders",
                     "SELECT urit_id FROM skylavb1_orders WHERE status = @status ORDER BY added_at ASC;",
                     sqlParams,
@@ -280,9 +281,9 @@ namespace AnalyzerGateway.SkylaVB1.Data
                             updated_at = @updated_at,
                             error_message = @error_message";
 
-                    if (status == "SENT")
+                    if (status == SkylaVb1Constants.STATUS_SENT)
                         sql += ", sent_at = @sent_at";
-                    else if (status == "ACKED")
+                    else if (status == SkylaVb1Constants.STATUS_ACKED)
                         sql += ", acked_at = @acked_at";
 
                     sql += " WHERE urit_id = @urit_id;";
@@ -294,9 +295,9 @@ namespace AnalyzerGateway.SkylaVB1.Data
                         command.Parameters.AddWithValue("@error_message", (object)errorMessage ?? DBNull.Value);
                         command.Parameters.AddWithValue("@urit_id", uritId);
 
-                        if (status == "SENT")
+                        if (status == SkylaVb1Constants.STATUS_SENT)
                             command.Parameters.AddWithValue("@sent_at", DateTime.Now);
-                        else if (status == "ACKED")
+                        else if (status == SkylaVb1Constants.STATUS_ACKED)
                             command.Parameters.AddWithValue("@acked_at", DateTime.Now);
 
                         await Task.Run(() => command.ExecuteNonQuery());
@@ -311,7 +312,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
             {
                 string sqlParams = $"@urit_id={uritId}, @status={status}, @error_message={errorMessage ?? "null"}";
                 throw new DatabaseException(
-                    "VB1Err019",
+                    SkylaVb1ErrorCodes.WORKFLOW_DB_UPDATE_STATUS,
                     $"DB error while updating order status. uritId={uritId}, status={status}",
                     @"UPDATE skylavb1_orders SET status = @status, updated_at = @updated_at, error_message = @error_message WHERE urit_id = @urit_id;",
                     sqlParams,
@@ -336,10 +337,10 @@ namespace AnalyzerGateway.SkylaVB1.Data
                         FROM skylavb1_orders;",
                         connection))
                     {
-                        command.Parameters.AddWithValue("@new", "NEW");
-                        command.Parameters.AddWithValue("@sent", "SENT");
-                        command.Parameters.AddWithValue("@acked", "ACKED");
-                        command.Parameters.AddWithValue("@error", "ERROR");
+                        command.Parameters.AddWithValue("@new", SkylaVb1Constants.STATUS_NEW);
+                        command.Parameters.AddWithValue("@sent", SkylaVb1Constants.STATUS_SENT);
+                        command.Parameters.AddWithValue("@acked", SkylaVb1Constants.STATUS_ACKED);
+                        command.Parameters.AddWithValue("@error", SkylaVb1Constants.STATUS_ERROR);
 
                         using (var reader = await Task.Run(() => command.ExecuteReader()))
                         {
@@ -367,7 +368,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
             catch (Exception ex)
             {
                 throw new DatabaseException(
-                    "VB1Err018",
+                    SkylaVb1ErrorCodes.WORKFLOW_DB_GET_ORDER,
                     "DB error while getting order statistics",
                     "SELECT COUNT(*), SUM(CASE WHEN status='NEW' THEN 1 ELSE 0 END), ... FROM skylavb1_orders;",
                     "none",
@@ -419,7 +420,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
             {
                 string sqlParams = $"@pageSize={pageSize}, @offset={(page - 1) * pageSize}";
                 throw new DatabaseException(
-                    "VB1Err018",
+                    SkylaVb1ErrorCodes.WORKFLOW_DB_GET_ORDER,
                     $"DB error while getting all orders. page={page}, pageSize={pageSize}",
                     "SELECT urit_id FROM skylavb1_orders ORDER BY added_at DESC LIMIT @pageSize OFFSET @offset;",
                     sqlParams,
@@ -448,7 +449,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
             catch (Exception ex)
             {
                 throw new DatabaseException(
-                    "VB1Err018",
+                    SkylaVb1ErrorCodes.WORKFLOW_DB_GET_ORDER,
                     "DB error while getting total orders count",
                     "SELECT COUNT(*) FROM skylavb1_orders;",
                     "none",
@@ -467,7 +468,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
                     count = await Task.Run(() => Convert.ToInt32(countCommand.ExecuteScalar()));
                 }
 
-                if (count >= 100)
+                if (count >= SkylaVb1Constants.MAX_DATABASE_RECORDS)
                 {
                     using (var deleteTestsCommand = new SQLiteCommand(@"
                         DELETE FROM skylavb1_order_tests 
@@ -499,7 +500,7 @@ namespace AnalyzerGateway.SkylaVB1.Data
             catch (Exception ex)
             {
                 throw new DatabaseException(
-                    "VB1Err017",
+                    SkylaVb1ErrorCodes.WORKFLOW_DB_SAVE_ORDER,
                     "DB error while cleaning old orders",
                     "SELECT COUNT(*) FROM skylavb1_orders; DELETE FROM skylavb1_orders WHERE urit_id = (SELECT urit_id FROM skylavb1_orders ORDER BY added_at ASC LIMIT 1);",
                     "none",

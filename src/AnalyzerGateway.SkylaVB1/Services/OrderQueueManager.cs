@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using AnalyzerGateway.SkylaVB1.Constants;
 using AnalyzerGateway.SkylaVB1.Data;
 using AnalyzerGateway.SkylaVB1.Models;
 using EasyAnalyzerGateway.Core.Logging;
@@ -49,7 +50,7 @@ namespace AnalyzerGateway.SkylaVB1.Services
                             _orders[order.UritId] = new OrderItem
                             {
                                 Order = order,
-                                Status = order.Status ?? "NEW",
+                                Status = order.Status ?? SkylaVb1Constants.STATUS_NEW,
                                 AddedAt = DateTime.Now
                             };
                         }
@@ -59,7 +60,7 @@ namespace AnalyzerGateway.SkylaVB1.Services
             catch (Exception ex)
             {
                 // Не падаем, но сообщаем об ошибке
-                _errorLogger?.LogError($"Не удалось загрузить заказы из БД: {ex.Message}", ex, "VB1Err018");
+                _errorLogger?.LogError($"Не удалось загрузить заказы из БД: {ex.Message}", ex, SkylaVb1ErrorCodes.WORKFLOW_DB_GET_ORDER);
             }
         }
 
@@ -94,7 +95,7 @@ namespace AnalyzerGateway.SkylaVB1.Services
                     _orders[order.UritId] = new OrderItem
                     {
                         Order = order,
-                        Status = "NEW",
+                        Status = SkylaVb1Constants.STATUS_NEW,
                         AddedAt = DateTime.Now
                     };
                 }
@@ -164,10 +165,10 @@ namespace AnalyzerGateway.SkylaVB1.Services
                 return new OrderQueueStatistics
                 {
                     Total = _orders.Count,
-                    New = (from o in _orders.Values where o.Status == "NEW" select o).Count(),
-                    Sent = (from o in _orders.Values where o.Status == "SENT" select o).Count(),
-                    Acked = (from o in _orders.Values where o.Status == "ACKED" select o).Count(),
-                    Error = (from o in _orders.Values where o.Status == "ERROR" select o).Count()
+                    New = (from o in _orders.Values where o.Status == SkylaVb1Constants.STATUS_NEW select o).Count(),
+                    Sent = (from o in _orders.Values where o.Status == SkylaVb1Constants.STATUS_SENT select o).Count(),
+                    Acked = (from o in _orders.Values where o.Status == SkylaVb1Constants.STATUS_ACKED select o).Count(),
+                    Error = (from o in _orders.Values where o.Status == SkylaVb1Constants.STATUS_ERROR select o).Count()
                 };
             }
         }
