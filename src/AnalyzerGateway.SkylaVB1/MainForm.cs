@@ -76,14 +76,14 @@ public class MainForm : Form
     private const byte ASTM_LF = 0x0A;  // Перевод строки
 
     // UI элементы
-    private System.Windows.Forms.Button btnSettings = null!;
-    private System.Windows.Forms.Button btnNotifications = null!;
-    private System.Windows.Forms.TextBox txtOutput = null!;
-    private System.Windows.Forms.TextBox txtParsedResults = null!;
-    private System.Windows.Forms.Label lblStatus = null!;
-    private System.Windows.Forms.Label lblAdapterStatus = null!;
-    private System.Windows.Forms.Label lblAdapterIndicator = null!;
-    private System.Windows.Forms.NotifyIcon? _notifyIcon;
+    private Button btnSettings = null!;
+    private Button btnNotifications = null!;
+    private TextBox txtOutput = null!;
+    private TextBox txtParsedResults = null!;
+    private Label lblStatus = null!;
+    private Label lblAdapterStatus = null!;
+    private Label lblAdapterIndicator = null!;
+    private NotifyIcon? _notifyIcon;
     private System.ComponentModel.IContainer? _notifyIconContainer;
     private Icon? _trayDynamicIcon;
     private ClientNotificationTrayServerStatus _trayIconRenderedTrayStatus;
