@@ -74,18 +74,9 @@ namespace AnalyzerGateway.SkylaVB1.Services
                 throw new ArgumentNullException(nameof(order));
 
             // Сохраняем в БД
+            // Несохранённый заказ не держим в памяти: вызывающий узнаёт об ошибке, следующий опрос добавит его снова
             if (_orderRepository != null)
-            {
-                try
-                {
-                    await _orderRepository.SaveOrderAsync(order);
-                }
-                catch (Exception)
-                {
-                    // Несохранённый заказ не держим в памяти: вызывающий узнаёт об ошибке, следующий опрос добавит его снова
-                    throw;
-                }
-            }
+                await _orderRepository.SaveOrderAsync(order);
 
             // Добавляем в память
             lock (_lock)
