@@ -101,18 +101,9 @@ namespace AnalyzerGateway.SkylaVB1.Services
         /// <param name="errorMessage">Сообщение об ошибке (если есть)</param>
         public async Task UpdateOrderStatusAsync(long uritId, string status, string errorMessage = null)
         {
-            // Обновляем в БД
+            // Обновляем в БД; при ошибке вызывающий узнаёт о ней, а статус в памяти не меняется
             if (_orderRepository != null)
-            {
-                try
-                {
-                    await _orderRepository.UpdateOrderStatusAsync(uritId, status, errorMessage);
-                }
-                catch (Exception)
-                {
-                    // Ошибку игнорируем, продолжаем работу
-                }
-            }
+                await _orderRepository.UpdateOrderStatusAsync(uritId, status, errorMessage);
 
             // Обновляем в памяти
             lock (_lock)

@@ -35,7 +35,8 @@ namespace EasyAnalyzerGateway.ClientNotifications.Data
                 $"INSERT OR IGNORE INTO {_table} (server_id, title, message, created_at, received_at, read_at) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4, NULL);",
                 notification.Id, notification.Title ?? "", notification.Message ?? "",
-                notification.CreatedAt ?? "", Now()) > 0;
+                DateTime.TryParse(notification.CreatedAt, CultureInfo.InvariantCulture, DateTimeStyles.None, out var createdAt)
+                    ? createdAt.ToString(TimeFormat, CultureInfo.InvariantCulture) : notification.CreatedAt ?? "", Now()) > 0;
         }
 
         /// <summary>Последний полученный идентификатор уведомления (0, если ничего не получено).</summary>
